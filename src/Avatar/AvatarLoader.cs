@@ -212,6 +212,10 @@ namespace DigitalHuman.Avatar
             if (avatarPositioner != null)
                 avatarPositioner.OnModelChanged();
 
+            var gestureController = GetComponent<GestureController>();
+            if (gestureController != null)
+                gestureController.OnAvatarLoaded(currentAvatar);
+
             var dragController = FindFirstObjectByType<DigitalHuman.Interaction.AvatarDragController>();
             if (dragController != null)
             {

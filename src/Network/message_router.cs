@@ -72,6 +72,11 @@ namespace DigitalHuman.Network
                     if (expr != null) avatar.SetExpression(expr.name, expr.weight, expr.duration);
                     break;
 
+                case "play_animation":
+                    var gesture = WSMessageParser.ParsePayload<PlayAnimationPayload>(json);
+                    if (gesture != null) avatar.PlayAnimation(gesture.name);
+                    break;
+
                 case "load_avatar":
                     var load = WSMessageParser.ParsePayload<LoadAvatarPayload>(json);
                     if (load != null) avatar.LoadAvatar(load.vrm_path);
