@@ -7,7 +7,9 @@ namespace UnityEngine
     {
         private static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
 
-        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, options);
+        /// <summary>Only a JSON object fills a T; other text gives an empty result.</summary>
+        public static T FromJson<T>(string json) =>
+            json.TrimStart().StartsWith("{") ? JsonSerializer.Deserialize<T>(json, options) : default;
 
         public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), options);
     }
