@@ -20,6 +20,7 @@ namespace DigitalHuman.Tests
             Assert.Contains("\"payload\":{\"version\":\"1.0\"}", Last("ready"));
             shell.SendText("""{"type":"ping"}""");
             Until(() => Sent("pong"));
+            Assert.Contains("\"payload\":{}", Last("pong"));
             Assert.True(Logged("[AppBootstrap] All systems initialized"));
         }
 
