@@ -98,10 +98,17 @@ namespace DigitalHuman.Tests
             start.ArgumentList.Add("-watchparent");
             start.ArgumentList.Add(parent.Id.ToString());
             using var player = Process.Start(start);
-            Thread.Sleep(1500);
-            Assert.False(player.HasExited);
-            Assert.True(player.WaitForExit(10000));
-            Assert.Contains($"parent PID {parent.Id} gone", player.StandardOutput.ReadToEnd());
+            try
+            {
+                Thread.Sleep(1500);
+                Assert.False(player.HasExited);
+                Assert.True(player.WaitForExit(10000));
+                Assert.Contains($"parent PID {parent.Id} gone", player.StandardOutput.ReadToEnd());
+            }
+            finally
+            {
+                player.Kill();
+            }
         }
     }
 }

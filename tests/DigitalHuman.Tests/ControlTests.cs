@@ -11,7 +11,7 @@ namespace DigitalHuman.Tests
     public class ControlTests : PlayerTest
     {
         private const string Nod = """{"duration":1,"loop":false,"keyframes":[{"time":0,"bones":[{"name":"LeftLowerArm","x":0,"y":0,"z":0}],"blendshapes":[{"name":"Fcl_MTH_A","weight":0}]},{"time":1,"bones":[{"name":"LeftLowerArm","x":0,"y":30,"z":0}],"blendshapes":[{"name":"Fcl_MTH_A","weight":100}]}]}""";
-        private const string Muscles = """{"format":"muscles","duration":1,"loop":false,"keyframes":[{"time":0,"muscles":{"30":0}},{"time":1,"muscles":{"30":0.25}}]}""";
+        private const string Muscles = """{"format":"muscles","duration":1,"loop":false,"keyframes":[{"time":0,"muscles":{"30":0}},{"time":1,"muscles":{"30":0.25,"31":0.25}}]}""";
 
         private static string Quoted(string json) => System.Text.Json.JsonSerializer.Serialize(json);
         private static SkinnedMeshRenderer Face => Model.GetComponentInChildren<SkinnedMeshRenderer>();
@@ -94,7 +94,7 @@ namespace DigitalHuman.Tests
             Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
             var start = head.localRotation;
             Step(0.5f);
-            Near(22.5f, Quaternion.Angle(start, head.localRotation), 0.5f);
+            Assert.True(Quaternion.Angle(start * Quaternion.Euler(22.5f, 22.5f, 0f), head.localRotation) < 0.5f);
             Assert.False(Find<IdleAnimator>().enabled);
             Step(1.1f);
             Assert.True(Find<IdleAnimator>().enabled);

@@ -40,6 +40,9 @@ namespace DigitalHuman.Tests
             Near(Vector3.zero, Root.position, 0f);
             Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, Root.rotation));
             Assert.Equal(Vector3.one, Model.transform.localScale);
+            Send("set_avatar_center", "null");
+            Step(1f);
+            Assert.Equal(0f, Root.rotation.eulerAngles.y);
         }
 
         [Fact]
@@ -113,11 +116,12 @@ namespace DigitalHuman.Tests
             Mouse.leftButton.Release();
             Tick(Frame);
             Assert.Equal(1, Count("avatar_dropped"));
-            Until(() => Count("avatar_dropped") == 2, Frame);
+            Step(1.1f);
+            Until(() => Count("avatar_dropped") == 2);
             Near(dragged.x, OnScreen(Root.position).x, 1f);
             Assert.True(OnScreen(Root.position).y < dragged.y - 50f);
 
-            Drag(new Vector2(0f, -150f));
+            Drag(new Vector2(0f, -30f));
             Mouse.leftButton.Release();
             Tick(Frame);
             Assert.True(Logged("[AvatarDrag] Released below ground — no snap-back"));
