@@ -75,7 +75,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
 
         public static GameObject CreatePrimitive(PrimitiveType type)
