@@ -150,6 +150,25 @@ namespace UniGLTF
             return e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         }
 
+        // An accessor's FLOAT components, width to an element, read from the BIN chunk.
+        public static float[] Floats(JsonElement root, ArraySegment<byte> bin, int accessor, int width)
+        {
+            JsonElement a = At(Get(root, "accessors"), accessor);
+            JsonElement view = At(Get(root, "bufferViews"), Int(Get(a, "bufferView"), -1));
+            if (Int(Get(a, "componentType"), 0) != 5126 || view.ValueKind != JsonValueKind.Object)
+            {
+                return Array.Empty<float>();
+            }
+            int start = Int(Get(view, "byteOffset"), 0) + Int(Get(a, "byteOffset"), 0);
+            int stride = Int(Get(view, "byteStride"), width * 4);
+            var values = new float[Int(Get(a, "count"), 0) * width];
+            for (int i = 0; i < values.Length; i++)
+            {
+                values[i] = BinaryPrimitives.ReadSingleLittleEndian(bin.AsSpan(start + i / width * stride + i % width * 4, 4));
+            }
+            return values;
+        }
+
         public static string IndexName(string prefix, int index)
         {
             return prefix + index.ToString(CultureInfo.InvariantCulture);

@@ -53,6 +53,7 @@ namespace UniVRM10
             private readonly JsonElement root;
             private readonly JsonElement nodes;
             private readonly Transform[] made;
+            private bool vrm1;
 
             public ModelBuilder(JsonElement root)
             {
@@ -63,6 +64,7 @@ namespace UniVRM10
 
             public Vrm10Instance Build(JsonElement vrm, bool vrm1)
             {
+                this.vrm1 = vrm1;
                 var go = new GameObject("VRM1");
                 var instance = go.AddComponent<Vrm10Instance>();
                 foreach (int index in SceneRoots())
@@ -70,7 +72,12 @@ namespace UniVRM10
                     AddNode(index, go.transform);
                 }
                 var animator = go.AddComponent<Animator>();
-                animator.avatar = new Avatar(HumanBones(vrm, vrm1));
+                var bones = HumanBones(vrm, vrm1);
+                animator.avatar = new Avatar(bones);
+                foreach (var pair in bones)
+                {
+                    instance.restRotations[pair.Key] = pair.Value.localRotation;
+                }
                 return instance;
             }
 
@@ -126,8 +133,8 @@ namespace UniVRM10
                 JsonElement tr = GltfJson.Get(node, "translation");
                 JsonElement rot = GltfJson.Get(node, "rotation");
                 JsonElement sc = GltfJson.Get(node, "scale");
-                t.localPosition = new Vector3(-Num(tr, 0, 0f), Num(tr, 1, 0f), Num(tr, 2, 0f));
-                t.localRotation = new Quaternion(Num(rot, 0, 0f), -Num(rot, 1, 0f), -Num(rot, 2, 0f), Num(rot, 3, 1f));
+                t.localPosition = ToEngine(new Vector3(Num(tr, 0, 0f), Num(tr, 1, 0f), Num(tr, 2, 0f)), vrm1);
+                t.localRotation = ToEngine(new Quaternion(Num(rot, 0, 0f), Num(rot, 1, 0f), Num(rot, 2, 0f), Num(rot, 3, 1f)), vrm1);
                 t.localScale = new Vector3(Num(sc, 0, 1f), Num(sc, 1, 1f), Num(sc, 2, 1f));
 
                 int mesh = GltfJson.Int(GltfJson.Get(node, "mesh"), -1);
@@ -190,38 +197,56 @@ namespace UniVRM10
                 {
                     return;
                 }
-                foreach (char c in name)
-                {
-                    if (!char.IsLetter(c))
-                    {
-                        return;
-                    }
-                }
-                if (Enum.TryParse(name, true, out HumanBodyBones bone) && bone != HumanBodyBones.LastBone)
+                if (TryParseBone(name, out HumanBodyBones bone))
                 {
                     map[bone] = made[node];
                 }
             }
+        }
 
-            // VRM 1.0 names the thumb metacarpal / proximal / distal; the humanoid enum says
-            // proximal / intermediate / distal.
-            private static string ShiftThumb(string name)
-            {
-                if (name.EndsWith("ThumbProximal", StringComparison.OrdinalIgnoreCase))
-                {
-                    return name.Substring(0, name.Length - "Proximal".Length) + "Intermediate";
-                }
-                if (name.EndsWith("ThumbMetacarpal", StringComparison.OrdinalIgnoreCase))
-                {
-                    return name.Substring(0, name.Length - "Metacarpal".Length) + "Proximal";
-                }
-                return name;
-            }
+        // glTF is right-handed. A VRM 1.0 model (and a VRMA) faces +Z there: mirror X. A VRM 0.x
+        // model faces -Z: mirror Z, so that it too faces +Z here.
+        internal static Vector3 ToEngine(Vector3 v, bool vrm1)
+        {
+            return vrm1 ? new Vector3(-v.x, v.y, v.z) : new Vector3(v.x, v.y, -v.z);
+        }
 
-            private static float Num(JsonElement array, int i, float fallback)
+        internal static Quaternion ToEngine(Quaternion q, bool vrm1)
+        {
+            return vrm1 ? new Quaternion(q.x, -q.y, -q.z, q.w) : new Quaternion(-q.x, -q.y, q.z, q.w);
+        }
+
+        internal static bool TryParseBone(string name, out HumanBodyBones bone)
+        {
+            bone = HumanBodyBones.LastBone;
+            foreach (char c in name)
             {
-                return GltfJson.Float(GltfJson.At(array, i), fallback);
+                if (!char.IsLetter(c))
+                {
+                    return false;
+                }
             }
+            return Enum.TryParse(name, true, out bone) && bone != HumanBodyBones.LastBone;
+        }
+
+        // VRM 1.0 names the thumb metacarpal / proximal / distal; the humanoid enum says
+        // proximal / intermediate / distal.
+        internal static string ShiftThumb(string name)
+        {
+            if (name.EndsWith("ThumbProximal", StringComparison.OrdinalIgnoreCase))
+            {
+                return name.Substring(0, name.Length - "Proximal".Length) + "Intermediate";
+            }
+            if (name.EndsWith("ThumbMetacarpal", StringComparison.OrdinalIgnoreCase))
+            {
+                return name.Substring(0, name.Length - "Metacarpal".Length) + "Proximal";
+            }
+            return name;
+        }
+
+        internal static float Num(JsonElement array, int i, float fallback)
+        {
+            return GltfJson.Float(GltfJson.At(array, i), fallback);
         }
     }
 }

@@ -1,13 +1,33 @@
-// Replacement for UniVRM10: the loaded model's component, its runtime and expression weights.
+// Replacement for UniVRM10: the loaded model's component, its runtime, expression weights and VRMA pose.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace UniVRM10
 {
+    [DefaultExecutionOrder(11000)]
     public class Vrm10Instance : MonoBehaviour
     {
+        internal readonly Dictionary<HumanBodyBones, Quaternion> restRotations = new Dictionary<HumanBodyBones, Quaternion>();
+
         public Vrm10Runtime Runtime { get; } = new Vrm10Runtime();
+
+        // After the project's LateUpdates, the playing VRMA turns each humanoid bone from its rest.
+        private void LateUpdate()
+        {
+            if (Runtime.VrmAnimation == null)
+            {
+                return;
+            }
+            var animator = GetComponent<Animator>();
+            foreach (var pair in restRotations)
+            {
+                if (Runtime.VrmAnimation.TryGetOffset(pair.Key, out Quaternion offset))
+                {
+                    animator.GetBoneTransform(pair.Key).localRotation = pair.Value * offset;
+                }
+            }
+        }
     }
 
     public class Vrm10Runtime

@@ -1,5 +1,7 @@
-// Replacement for UniVRM10 / UniGLTF VRMA loading: a GameObject with an Animation whose clip has the file's length.
+// Replacement for UniVRM10 / UniGLTF VRMA loading: a GameObject with an Animation whose clip has the file's
+// length, and the humanoid rotation keys that pose a model while it plays.
 using System;
+using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using UniGLTF;
@@ -23,8 +25,49 @@ namespace UniVRM10
 {
     public class Vrm10AnimationInstance : MonoBehaviour
     {
+        internal Dictionary<HumanBodyBones, RotationTrack> tracks = new Dictionary<HumanBodyBones, RotationTrack>();
+
         public void ShowBoxMan(bool show)
         {
+        }
+
+        // The bone's turn from its rest at this object's Animation clock; none before Play().
+        internal bool TryGetOffset(HumanBodyBones bone, out Quaternion offset)
+        {
+            offset = Quaternion.identity;
+            var animation = GetComponent<Animation>();
+            if (animation == null || float.IsNaN(animation.time) || !tracks.TryGetValue(bone, out RotationTrack track))
+            {
+                return false;
+            }
+            offset = Quaternion.Inverse(track.Rest) * track.Sample(animation.time);
+            return true;
+        }
+    }
+
+    // A VRMA humanoid node: its rest rotation and its rotation keys, sampled LINEAR (slerp between keys).
+    internal class RotationTrack
+    {
+        public Quaternion Rest;
+        public float[] Times = Array.Empty<float>();
+        public Quaternion[] Values = Array.Empty<Quaternion>();
+
+        public Quaternion Sample(float t)
+        {
+            if (Values.Length == 0)
+            {
+                return Rest;
+            }
+            int k = 0;
+            while (k < Values.Length - 1 && Times[k + 1] <= t)
+            {
+                k++;
+            }
+            if (k == Values.Length - 1 || t <= Times[k])
+            {
+                return Values[k];
+            }
+            return Quaternion.Slerp(Values[k], Values[k + 1], (t - Times[k]) / (Times[k + 1] - Times[k]));
         }
     }
 
@@ -56,12 +99,13 @@ namespace UniVRM10
         public Task<RuntimeGltfInstance> LoadAsync(RuntimeOnlyAwaitCaller awaitCaller, Func<string, IDisposable> measureTime = null)
         {
             JsonElement root = data.Data.Json.RootElement;
+            JsonElement first = GltfJson.At(GltfJson.Get(root, "animations"), 0);
+            var tracks = RotationTracks(root, first);
             var go = new GameObject("VRMA");
             var instance = go.AddComponent<RuntimeGltfInstance>();
-            go.AddComponent<Vrm10AnimationInstance>();
+            go.AddComponent<Vrm10AnimationInstance>().tracks = tracks;
             var animation = go.AddComponent<Animation>();
 
-            JsonElement first = GltfJson.At(GltfJson.Get(root, "animations"), 0);
             if (first.ValueKind == JsonValueKind.Object)
             {
                 JsonElement accessors = GltfJson.Get(root, "accessors");
@@ -79,6 +123,48 @@ namespace UniVRM10
                 animation.clip = clip;
             }
             return Task.FromResult(instance);
+        }
+
+        // Per humanoid bone: its node's rest rotation and rotation channel, in the engine's axes.
+        private Dictionary<HumanBodyBones, RotationTrack> RotationTracks(JsonElement root, JsonElement animation)
+        {
+            var tracks = new Dictionary<HumanBodyBones, RotationTrack>();
+            JsonElement vrma = GltfJson.Get(GltfJson.Get(root, "extensions"), "VRMC_vrm_animation");
+            JsonElement bones = GltfJson.Get(GltfJson.Get(vrma, "humanoid"), "humanBones");
+            if (bones.ValueKind != JsonValueKind.Object)
+            {
+                return tracks;
+            }
+            JsonElement channels = GltfJson.Get(animation, "channels");
+            foreach (JsonProperty p in bones.EnumerateObject())
+            {
+                int node = GltfJson.Int(GltfJson.Get(p.Value, "node"), -1);
+                JsonElement json = GltfJson.At(GltfJson.Get(root, "nodes"), node);
+                if (json.ValueKind != JsonValueKind.Object || !Vrm10.TryParseBone(Vrm10.ShiftThumb(p.Name), out HumanBodyBones bone))
+                {
+                    continue;
+                }
+                JsonElement rot = GltfJson.Get(json, "rotation");
+                var track = new RotationTrack { Rest = Vrm10.ToEngine(new Quaternion(Vrm10.Num(rot, 0, 0f), Vrm10.Num(rot, 1, 0f), Vrm10.Num(rot, 2, 0f), Vrm10.Num(rot, 3, 1f)), true) };
+                for (int i = 0; i < GltfJson.Count(channels); i++)
+                {
+                    JsonElement target = GltfJson.Get(channels[i], "target");
+                    if (GltfJson.Int(GltfJson.Get(target, "node"), -1) != node || GltfJson.Str(GltfJson.Get(target, "path")) != "rotation")
+                    {
+                        continue;
+                    }
+                    JsonElement sampler = GltfJson.At(GltfJson.Get(animation, "samplers"), GltfJson.Int(GltfJson.Get(channels[i], "sampler"), -1));
+                    track.Times = GltfJson.Floats(root, data.Data.Bin, GltfJson.Int(GltfJson.Get(sampler, "input"), -1), 1);
+                    float[] q = GltfJson.Floats(root, data.Data.Bin, GltfJson.Int(GltfJson.Get(sampler, "output"), -1), 4);
+                    track.Values = new Quaternion[Math.Min(track.Times.Length, q.Length / 4)];
+                    for (int k = 0; k < track.Values.Length; k++)
+                    {
+                        track.Values[k] = Vrm10.ToEngine(new Quaternion(q[4 * k], q[4 * k + 1], q[4 * k + 2], q[4 * k + 3]), true);
+                    }
+                }
+                tracks[bone] = track;
+            }
+            return tracks;
         }
 
         public void Dispose()

@@ -158,13 +158,27 @@ namespace UnityEngine
         public WrapMode wrapMode { get; set; }
     }
 
-    /// <summary>The legacy Animation component; nothing samples its clip here.</summary>
+    /// <summary>The legacy Animation component: Play() starts its clock; what the clip moves is up to its owner.</summary>
     public class Animation : Behaviour
     {
+        private float playedAt = float.NaN;
+
         public AnimationClip clip { get; set; }
+
+        /// <summary>Seconds into the clip since Play() (NaN before): wrapped for WrapMode.Loop, held at the end otherwise.</summary>
+        public float time
+        {
+            get
+            {
+                float t = Time.time - playedAt;
+                if (clip == null || float.IsNaN(t)) return t;
+                return clip.wrapMode == WrapMode.Loop && clip.length > 0f ? t % clip.length : Mathf.Min(t, clip.length);
+            }
+        }
 
         public void Play()
         {
+            playedAt = Time.time;
         }
     }
 }

@@ -267,4 +267,16 @@ namespace UnityEngine
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
     }
+
+    /// <summary>Where a behaviour's Start, Update and LateUpdate run among the others' (lower first, 0 unmarked).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order)
+        {
+            this.order = order;
+        }
+
+        public int order { get; }
+    }
 }

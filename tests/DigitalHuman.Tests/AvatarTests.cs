@@ -31,6 +31,7 @@ namespace DigitalHuman.Tests
             {
                 Until(() => Count("avatar_loaded") == n);
                 Until(() => Count("avatar_dropped") == n, Frame);
+                Assert.True(Bone(HumanBodyBones.LeftHand).position.x < Bone(HumanBodyBones.Hips).position.x && (Model.GetComponentInChildren<SkinnedMeshRenderer>().transform.localRotation * Vector3.forward).y < -0.3f);
             }
             Write("StreamingAssets/S3/b.vrm", TestFiles.Vrm(vrm0: true));
             Send("load_avatar", """{"vrm_path":"b.vrm"}""");

@@ -167,7 +167,9 @@ namespace DigitalHuman.Tests
             Send("play_vrma", $$"""{"path":"{{path}}","loop":false}""");
             Assert.True(Logged("[VrmaPlayer] Playing VRMA: duration=1.00s, loop=False"));
             Assert.NotNull(Model.Runtime.VrmAnimation);
-            Step(1.2f);
+            Step(0.5f);
+            Near(35f, Quaternion.Angle(Quaternion.identity, Bone(HumanBodyBones.LeftUpperArm).localRotation), 2f);
+            Step(0.7f);
             Assert.True(Logged("[VrmaPlayer] VRMA playback finished"));
             Assert.Null(Model.Runtime.VrmAnimation);
             Assert.Null(Find<Vrm10AnimationInstance>());

@@ -22,19 +22,21 @@ namespace DigitalHuman.Tests
             ? new[] { "Fcl_EYE_Close", "Fcl_MTH_A", "Fcl_MTH_I", "Fcl_MTH_U", "Fcl_MTH_E", "Fcl_MTH_O" }[i]
             : "Shape" + i.ToString("00")).ToArray();
 
-        // A VRM 1.0 (or 0.x) GLB: the skeleton above mirrored to the right, plus a "Face" mesh node under Head.
+        // A VRM 1.0 (or 0.x) GLB: the skeleton above mirrored to the right, plus a "Face" mesh node under Head
+        // that looks 20 degrees down. A 0.x model faces -Z, so its left is -X.
         public static byte[] Vrm(bool vrm0 = false)
         {
             var bones = Body.ToList();
             bones.AddRange(Body.Skip(5).Select(b => ("Right" + b.Name.Substring(4), b.Parent >= 5 ? b.Parent + 7 : b.Parent, -b.X, b.Y)));
+            float front = vrm0 ? -1f : 1f;
             var nodes = bones.Select((b, i) =>
             {
                 var kids = Enumerable.Range(0, bones.Count).Where(c => bones[c].Parent == i).Concat(b.Name == "Head" ? new[] { bones.Count } : new int[0]).ToArray();
-                var n = new Dictionary<string, object> { ["name"] = b.Name, ["translation"] = new[] { b.X, b.Y, 0f } };
+                var n = new Dictionary<string, object> { ["name"] = b.Name, ["translation"] = new[] { front * b.X, b.Y, 0f } };
                 if (kids.Length > 0) n["children"] = kids;
                 return (object)n;
             }).ToList();
-            nodes.Add(new { name = "Face", mesh = 0 });
+            nodes.Add(new { name = "Face", mesh = 0, rotation = new[] { front * 0.1736f, 0f, 0f, 0.9848f } });
             Func<string, string> camel = n => char.ToLowerInvariant(n[0]) + n.Substring(1);
             object ext = vrm0
                 ? new { VRM = new { meta = new { title = "Test" }, humanoid = new { humanBones = bones.Select((b, i) => new { bone = camel(b.Name), node = i }) } } }
@@ -50,25 +52,25 @@ namespace DigitalHuman.Tests
             }, new byte[12]);
         }
 
-        // A VRMA GLB: one animation (hips rotation) whose sampler input runs 0..length.
+        // A VRMA GLB: one animation whose leftUpperArm turns 0 -> 35 degrees about Z and back over 0..length.
         public static byte[] Vrma(float length)
         {
             var bin = new MemoryStream();
             var w = new BinaryWriter(bin);
-            foreach (float f in new[] { 0f, length, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f }) w.Write(f);
+            foreach (float f in new[] { 0f, length / 2, length, 0f, 0f, 0f, 1f, 0f, 0f, 0.3007f, 0.9537f, 0f, 0f, 0f, 1f }) w.Write(f);
             return Glb(new
             {
                 asset = new { version = "2.0" }, extensionsUsed = new[] { "VRMC_vrm_animation" },
-                extensions = new { VRMC_vrm_animation = new { specVersion = "1.0", humanoid = new { humanBones = new { hips = new { node = 0 } } } } },
-                nodes = new[] { new { name = "Hips" } },
+                extensions = new { VRMC_vrm_animation = new { specVersion = "1.0", humanoid = new { humanBones = new { leftUpperArm = new { node = 0 } } } } },
+                nodes = new[] { new { name = "LeftUpperArm" } },
                 animations = new[] { new { channels = new[] { new { sampler = 0, target = new { node = 0, path = "rotation" } } }, samplers = new[] { new { input = 0, output = 1, interpolation = "LINEAR" } } } },
                 accessors = new object[]
                 {
-                    new { bufferView = 0, componentType = 5126, count = 2, type = "SCALAR", min = new[] { 0f }, max = new[] { length } },
-                    new { bufferView = 1, componentType = 5126, count = 2, type = "VEC4" },
+                    new { bufferView = 0, componentType = 5126, count = 3, type = "SCALAR", min = new[] { 0f }, max = new[] { length } },
+                    new { bufferView = 1, componentType = 5126, count = 3, type = "VEC4" },
                 },
-                bufferViews = new[] { new { buffer = 0, byteOffset = 0, byteLength = 8 }, new { buffer = 0, byteOffset = 8, byteLength = 32 } },
-                buffers = new[] { new { byteLength = 40 } },
+                bufferViews = new[] { new { buffer = 0, byteOffset = 0, byteLength = 12 }, new { buffer = 0, byteOffset = 12, byteLength = 48 } },
+                buffers = new[] { new { byteLength = 60 } },
             }, bin.ToArray());
         }
 
