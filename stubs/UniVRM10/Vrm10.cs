@@ -45,7 +45,7 @@ namespace UniVRM10
                     throw new Exception("VRM 0.x file, but loading VRM 0.x is not allowed");
                 }
             }
-            return new ModelBuilder(data.Json.RootElement).Build(vrm, vrm1);
+            return new ModelBuilder(data.Json.RootElement, vrm1).Build(vrm);
         }
 
         private class ModelBuilder
@@ -53,18 +53,18 @@ namespace UniVRM10
             private readonly JsonElement root;
             private readonly JsonElement nodes;
             private readonly Transform[] made;
-            private bool vrm1;
+            private readonly bool vrm1;
 
-            public ModelBuilder(JsonElement root)
+            public ModelBuilder(JsonElement root, bool vrm1)
             {
                 this.root = root;
+                this.vrm1 = vrm1;
                 nodes = GltfJson.Get(root, "nodes");
                 made = new Transform[GltfJson.Count(nodes)];
             }
 
-            public Vrm10Instance Build(JsonElement vrm, bool vrm1)
+            public Vrm10Instance Build(JsonElement vrm)
             {
-                this.vrm1 = vrm1;
                 var go = new GameObject("VRM1");
                 var instance = go.AddComponent<Vrm10Instance>();
                 foreach (int index in SceneRoots())
@@ -72,7 +72,7 @@ namespace UniVRM10
                     AddNode(index, go.transform);
                 }
                 var animator = go.AddComponent<Animator>();
-                var bones = HumanBones(vrm, vrm1);
+                var bones = HumanBones(vrm);
                 animator.avatar = new Avatar(bones);
                 foreach (var pair in bones)
                 {
@@ -134,7 +134,7 @@ namespace UniVRM10
                 JsonElement rot = GltfJson.Get(node, "rotation");
                 JsonElement sc = GltfJson.Get(node, "scale");
                 t.localPosition = ToEngine(new Vector3(Num(tr, 0, 0f), Num(tr, 1, 0f), Num(tr, 2, 0f)), vrm1);
-                t.localRotation = ToEngine(new Quaternion(Num(rot, 0, 0f), Num(rot, 1, 0f), Num(rot, 2, 0f), Num(rot, 3, 1f)), vrm1);
+                t.localRotation = Rotation(rot, vrm1);
                 t.localScale = new Vector3(Num(sc, 0, 1f), Num(sc, 1, 1f), Num(sc, 2, 1f));
 
                 int mesh = GltfJson.Int(GltfJson.Get(node, "mesh"), -1);
@@ -170,7 +170,7 @@ namespace UniVRM10
                 return mesh;
             }
 
-            private Dictionary<HumanBodyBones, Transform> HumanBones(JsonElement vrm, bool vrm1)
+            private Dictionary<HumanBodyBones, Transform> HumanBones(JsonElement vrm)
             {
                 var map = new Dictionary<HumanBodyBones, Transform>();
                 JsonElement bones = GltfJson.Get(GltfJson.Get(vrm, "humanoid"), "humanBones");
@@ -206,7 +206,7 @@ namespace UniVRM10
 
         // glTF is right-handed. A VRM 1.0 model (and a VRMA) faces +Z there: mirror X. A VRM 0.x
         // model faces -Z: mirror Z, so that it too faces +Z here.
-        internal static Vector3 ToEngine(Vector3 v, bool vrm1)
+        private static Vector3 ToEngine(Vector3 v, bool vrm1)
         {
             return vrm1 ? new Vector3(-v.x, v.y, v.z) : new Vector3(v.x, v.y, -v.z);
         }
@@ -214,6 +214,12 @@ namespace UniVRM10
         internal static Quaternion ToEngine(Quaternion q, bool vrm1)
         {
             return vrm1 ? new Quaternion(q.x, -q.y, -q.z, q.w) : new Quaternion(-q.x, -q.y, q.z, q.w);
+        }
+
+        // A node's glTF rotation (identity when absent), in the engine's axes.
+        internal static Quaternion Rotation(JsonElement rot, bool vrm1)
+        {
+            return ToEngine(new Quaternion(Num(rot, 0, 0f), Num(rot, 1, 0f), Num(rot, 2, 0f), Num(rot, 3, 1f)), vrm1);
         }
 
         internal static bool TryParseBone(string name, out HumanBodyBones bone)
@@ -244,7 +250,7 @@ namespace UniVRM10
             return name;
         }
 
-        internal static float Num(JsonElement array, int i, float fallback)
+        private static float Num(JsonElement array, int i, float fallback)
         {
             return GltfJson.Float(GltfJson.At(array, i), fallback);
         }

@@ -12,19 +12,23 @@ namespace UniVRM10
 
         public Vrm10Runtime Runtime { get; } = new Vrm10Runtime();
 
-        // After the project's LateUpdates, the playing VRMA turns each humanoid bone from its rest.
+        // After the project's LateUpdates, the playing VRMA turns each humanoid bone from its rest,
+        // on the clock of the VRMA's Animation (none before Play()).
         private void LateUpdate()
         {
-            if (Runtime.VrmAnimation == null)
+            var vrma = Runtime.VrmAnimation;
+            var animation = vrma == null ? null : vrma.GetComponent<Animation>();
+            if (animation == null || float.IsNaN(animation.time))
             {
                 return;
             }
+            float time = animation.time;
             var animator = GetComponent<Animator>();
             foreach (var pair in restRotations)
             {
-                if (Runtime.VrmAnimation.TryGetOffset(pair.Key, out Quaternion offset))
+                if (vrma.tracks.TryGetValue(pair.Key, out RotationTrack track))
                 {
-                    animator.GetBoneTransform(pair.Key).localRotation = pair.Value * offset;
+                    animator.GetBoneTransform(pair.Key).localRotation = pair.Value * track.Offset(time);
                 }
             }
         }

@@ -30,19 +30,6 @@ namespace UniVRM10
         public void ShowBoxMan(bool show)
         {
         }
-
-        // The bone's turn from its rest at this object's Animation clock; none before Play().
-        internal bool TryGetOffset(HumanBodyBones bone, out Quaternion offset)
-        {
-            offset = Quaternion.identity;
-            var animation = GetComponent<Animation>();
-            if (animation == null || float.IsNaN(animation.time) || !tracks.TryGetValue(bone, out RotationTrack track))
-            {
-                return false;
-            }
-            offset = Quaternion.Inverse(track.Rest) * track.Sample(animation.time);
-            return true;
-        }
     }
 
     // A VRMA humanoid node: its rest rotation and its rotation keys, sampled LINEAR (slerp between keys).
@@ -52,7 +39,13 @@ namespace UniVRM10
         public float[] Times = Array.Empty<float>();
         public Quaternion[] Values = Array.Empty<Quaternion>();
 
-        public Quaternion Sample(float t)
+        // The node's turn from its rest at time t.
+        public Quaternion Offset(float t)
+        {
+            return Quaternion.Inverse(Rest) * Sample(t);
+        }
+
+        private Quaternion Sample(float t)
         {
             if (Values.Length == 0)
             {
@@ -144,8 +137,7 @@ namespace UniVRM10
                 {
                     continue;
                 }
-                JsonElement rot = GltfJson.Get(json, "rotation");
-                var track = new RotationTrack { Rest = Vrm10.ToEngine(new Quaternion(Vrm10.Num(rot, 0, 0f), Vrm10.Num(rot, 1, 0f), Vrm10.Num(rot, 2, 0f), Vrm10.Num(rot, 3, 1f)), true) };
+                var track = new RotationTrack { Rest = Vrm10.Rotation(GltfJson.Get(json, "rotation"), true) };
                 for (int i = 0; i < GltfJson.Count(channels); i++)
                 {
                     JsonElement target = GltfJson.Get(channels[i], "target");

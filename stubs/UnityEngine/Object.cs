@@ -98,7 +98,7 @@ namespace UnityEngine
         {
             component.gameObject = this;
             components.Add(component);
-            if (component is Behaviour behaviour) Player.behaviours.Add(behaviour);
+            if (component is Behaviour behaviour) Player.Add(behaviour);
         }
 
         public T GetComponent<T>()

@@ -36,7 +36,7 @@ namespace UnityEngine
             Time.time += dt;
             Time.deltaTime = dt;
             var continuations = context.Take();
-            var live = behaviours.OfType<MonoBehaviour>().OrderBy(ExecutionOrder).ToArray();
+            var live = behaviours.OfType<MonoBehaviour>().ToArray();
             foreach (var b in live)
             {
                 if (!b.started && !b.destroyed && b.enabled)
@@ -59,7 +59,7 @@ namespace UnityEngine
                 else if (c.Ready) c.Advance();
             }
             coroutines.RemoveAll(c => c.done);
-            foreach (var b in behaviours.OfType<MonoBehaviour>().OrderBy(ExecutionOrder).ToArray())
+            foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
             {
                 if (b.started && !b.destroyed && b.enabled) Call(b, "LateUpdate");
             }
@@ -141,7 +141,14 @@ namespace UnityEngine
             o.destroyed = true;
         }
 
-        private static int ExecutionOrder(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        /// <summary>Keeps the behaviours in [DefaultExecutionOrder] order (lower first), in creation order among equals.</summary>
+        internal static void Add(Behaviour behaviour)
+        {
+            int order = ExecutionOrder(behaviour);
+            behaviours.Insert(behaviours.FindLastIndex(b => ExecutionOrder(b) <= order) + 1, behaviour);
+        }
+
+        private static int ExecutionOrder(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         /// <summary>Calls a message method (private too) if the behaviour's class has one.</summary>
         internal static void Call(MonoBehaviour target, string name)
