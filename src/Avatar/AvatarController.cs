@@ -71,8 +71,13 @@ namespace DigitalHuman.Avatar
                     {
                         Debug.Log($"[Avatar] Clip: {clip.length}s, {clip.frequency}Hz, {clip.channels}ch, {clip.samples} samples");
                         audioSource.clip = clip;
-                        // Replaces any clip in progress; a streaming clip still set here would
-                        // keep the stream branch deciding when talking ends.
+                        // Replaces any clip in progress, a stream included, so that Update ends
+                        // talking on this clip.
+                        if (streamingClip != null)
+                        {
+                            lipSyncController?.SetStreamingSource(null);
+                            streamingClip = null;
+                        }
                         audioSource.Play();
                         isTalking = true;
                         if (idleAnimator != null) idleAnimator.IsTalking = true;
@@ -97,8 +102,13 @@ namespace DigitalHuman.Avatar
 
         public void StopTalking()
         {
-            // Stops without raising OnTalkingFinished or resetting the idle animator and camera,
-            // unlike a natural finish in Update.
+            // Stops without raising OnTalkingFinished, unlike a natural finish in Update; the idle
+            // animator and camera are reset as there.
+            if (isTalking)
+            {
+                if (idleAnimator != null) idleAnimator.IsTalking = false;
+                FindFirstObjectByType<DigitalHuman.CameraControl.IdleCameraController>()?.OnInteractionEnd();
+            }
             audioSource.Stop();
             audioSource.clip = null;
             if (streamingClip != null)

@@ -101,6 +101,8 @@ namespace DigitalHuman.Avatar
                     NotifyLoadResult(false, "Instance is null");
                     return;
                 }
+                // A model from a load that finished while this one awaited is replaced too.
+                if (currentAvatar != null) Destroy(currentAvatar);
                 currentAvatar = instance.gameObject;
             }
             catch (System.Exception ex)

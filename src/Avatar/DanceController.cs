@@ -45,6 +45,7 @@ namespace DigitalHuman.Avatar
 
         public void StopDance()
         {
+            if (isDancing && vrmInstance != null) vrmInstance.Runtime.Expression.SetWeight(ExpressionKey.Happy, 0f);
             isDancing = false;
             Debug.Log("[Dance] Stopped");
         }
@@ -156,7 +157,7 @@ namespace DigitalHuman.Avatar
         {
             if (vrmInstance == null) return;
             var expression = vrmInstance.Runtime.Expression;
-            // The weight is set every frame while dancing and is never cleared on StopDance.
+            // The weight is set every frame while dancing and is cleared on StopDance.
             expression.SetWeight(ExpressionKey.Happy, 0.6f);
         }
     }

@@ -21,8 +21,8 @@ namespace DigitalHuman.Avatar
             // A non-positive duration falls back to the default, so fadeOut and fadeIn are never
             // zero.
             if (duration <= 0) duration = defaultTransitionTime;
-            // Stopping a transition part-way leaves the old key at its partial weight, because
-            // currentExpression and currentWeight update only on completion.
+            // A transition stopped part-way is faded out from where it stood, because
+            // currentExpression and currentWeight follow each step.
             if (transitionCoroutine != null) StopCoroutine(transitionCoroutine);
             transitionCoroutine = StartCoroutine(TransitionTo(expressionName, targetWeight, duration));
         }
@@ -43,11 +43,13 @@ namespace DigitalHuman.Avatar
                 elapsed += Time.deltaTime;
                 float w = Mathf.Lerp(startW, 0f, elapsed / fadeOut);
                 vrmInstance.Runtime.Expression.SetWeight(oldKey, w);
+                currentWeight = w;
                 yield return null;
             }
             vrmInstance.Runtime.Expression.SetWeight(oldKey, 0f);
 
             var newKey = NameToKey(name);
+            currentExpression = name;
             elapsed = 0f;
             float fadeIn = duration * 0.6f;
             while (elapsed < fadeIn)
@@ -55,6 +57,7 @@ namespace DigitalHuman.Avatar
                 elapsed += Time.deltaTime;
                 float w = Mathf.Lerp(0f, targetWeight, elapsed / fadeIn);
                 vrmInstance.Runtime.Expression.SetWeight(newKey, w);
+                currentWeight = w;
                 yield return null;
             }
             vrmInstance.Runtime.Expression.SetWeight(newKey, targetWeight);

@@ -182,13 +182,13 @@ namespace DigitalHuman.Avatar
         private void RelaxArms()
         {
             if (leftUpperArm != null)
-                leftUpperArm.localRotation *= Quaternion.Euler(0, 0, 70f);
+                leftUpperArm.localRotation *= Quaternion.Euler(0, 0, armRelaxAngle);
             if (rightUpperArm != null)
-                rightUpperArm.localRotation *= Quaternion.Euler(0, 0, -70f);
+                rightUpperArm.localRotation *= Quaternion.Euler(0, 0, -armRelaxAngle);
             if (leftLowerArm != null)
-                leftLowerArm.localRotation *= Quaternion.Euler(0, 0, 0);
+                leftLowerArm.localRotation *= Quaternion.Euler(0, 0, forearmRelaxAngle);
             if (rightLowerArm != null)
-                rightLowerArm.localRotation *= Quaternion.Euler(0, 0, 0);
+                rightLowerArm.localRotation *= Quaternion.Euler(0, 0, -forearmRelaxAngle);
         }
 
         private void UpdateBlink()
@@ -249,7 +249,7 @@ namespace DigitalHuman.Avatar
             float turn = Mathf.Sin(t * 0.5f) * 8f;
             float tilt = Mathf.Sin(t * 0.3f) * 10f;
             // The rotation is absolute from headBase each frame, so no drift builds up.
-            head.localRotation = headBase * Quaternion.Euler(turn, tilt, nod);
+            head.localRotation = headBase * Quaternion.Euler(nod, turn, tilt);
         }
     }
 }

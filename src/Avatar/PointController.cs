@@ -84,10 +84,13 @@ namespace DigitalHuman.Avatar
                         rightLowerArm.localRotation, lowerArmTarget, Time.deltaTime * pointSpeed);
                 }
 
-                // When the timer ends the bones keep their last pose; nothing here returns them to
-                // the rest rotation.
+                // When the timer ends the bones return to their rest rotations.
                 if (pointTimer <= 0f)
+                {
                     isPointing = false;
+                    if (rightUpperArm != null) rightUpperArm.localRotation = rightUpperArmBase;
+                    if (rightLowerArm != null) rightLowerArm.localRotation = rightLowerArmBase;
+                }
             }
         }
 
@@ -108,11 +111,10 @@ namespace DigitalHuman.Avatar
         /// </summary>
         public void PointAtScreen(int screenX, int screenY)
         {
-            var res = Screen.currentResolution;
-            // Pixels map to -1..1, e.g. x 0 gives -1 and full width gives 1; y is flipped so the
-            // top row gives 1.
-            float normX = (screenX / (float)res.width) * 2f - 1f;
-            float normY = 1f - (screenY / (float)res.height) * 2f;
+            // Pixels of the game screen map to -1..1, e.g. x 0 gives -1 and full width gives 1; y
+            // is flipped so the top row gives 1.
+            float normX = (screenX / (float)Screen.width) * 2f - 1f;
+            float normY = 1f - (screenY / (float)Screen.height) * 2f;
             PointAt(normX, normY);
         }
     }

@@ -33,6 +33,9 @@ namespace DigitalHuman.Avatar
         private readonly float[] recent;
         private int recentWrite;
 
+        // The low byte of a sample split across two appends, or -1.
+        private int pendingByte = -1;
+
         public StreamingAudioClip(int sampleRate, int channels, int bufferSeconds = 30)
         {
             SampleRate = sampleRate;
@@ -64,9 +67,16 @@ namespace DigitalHuman.Avatar
         /// </summary>
         public void AppendPcm16(byte[] pcmBytes)
         {
-            // An odd trailing byte is dropped, so a sample split across two appends is lost, not
-            // joined.
+            // An odd trailing byte is kept and joined to the first byte of the next append.
+            if (pendingByte >= 0)
+            {
+                var joined = new byte[pcmBytes.Length + 1];
+                joined[0] = (byte)pendingByte;
+                System.Buffer.BlockCopy(pcmBytes, 0, joined, 1, pcmBytes.Length);
+                pcmBytes = joined;
+            }
             int sampleCount = pcmBytes.Length / 2;
+            pendingByte = pcmBytes.Length % 2 == 1 ? pcmBytes[pcmBytes.Length - 1] : -1;
             lock (lockObj)
             {
                 for (int i = 0; i < sampleCount; i++)
@@ -170,10 +180,13 @@ namespace DigitalHuman.Avatar
                     readPos = (readPos + 1) % ring.Length;
                     available--;
                 }
-                // Underrun is filled with silence so the stream keeps playing without stale data.
+                // Underrun is filled with silence so the stream keeps playing without stale data;
+                // the silence goes to the recent ring too.
                 while (i < data.Length)
                 {
                     data[i++] = 0f;
+                    recent[recentWrite] = 0f;
+                    recentWrite = (recentWrite + 1) % recent.Length;
                 }
             }
         }

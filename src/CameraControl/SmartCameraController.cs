@@ -77,8 +77,8 @@ namespace DigitalHuman.CameraControl
             currentLookAt = Vector3.Lerp(currentLookAt, targetLookAt, Time.deltaTime * transitionSpeed);
             currentDistance = Mathf.Lerp(currentDistance, targetDistance, Time.deltaTime * transitionSpeed);
             currentAngle = orbiting 
-                ? Mathf.Lerp(currentAngle, targetAngle, Time.deltaTime * transitionSpeed)
-                : Mathf.Lerp(currentAngle, targetAngle, Time.deltaTime * transitionSpeed);
+                ? Mathf.LerpAngle(currentAngle, targetAngle, Time.deltaTime * transitionSpeed)
+                : Mathf.LerpAngle(currentAngle, targetAngle, Time.deltaTime * transitionSpeed);
             currentFov = Mathf.Lerp(currentFov, targetFov, Time.deltaTime * transitionSpeed);
 
             // Apply camera
@@ -122,8 +122,8 @@ namespace DigitalHuman.CameraControl
             // The 0.15 allowance approximates the top of the head above the head bone.
             modelHeight = headHeight - footY + 0.15f;
 
-            // Set initial look at chest
-            if (!measured)
+            // Set initial look at chest, unless the view was already seeded from the camera
+            if (!measured && currentFov <= 0f)
             {
                 float cx = vrmInstance != null ? vrmInstance.transform.position.x : 0f;
                 float cz = vrmInstance != null ? vrmInstance.transform.position.z : 0f;
@@ -156,6 +156,7 @@ namespace DigitalHuman.CameraControl
                 // from the view shown now.
                 currentLookAt = mainCam.transform.position + mainCam.transform.forward * 2f;
                 currentDistance = Vector3.Distance(mainCam.transform.position, currentLookAt);
+                currentAngle = Mathf.Atan2(-mainCam.transform.forward.x, -mainCam.transform.forward.z) * Mathf.Rad2Deg;
                 currentFov = mainCam.fieldOfView;
             }
 
@@ -193,6 +194,7 @@ namespace DigitalHuman.CameraControl
                     // Full body framing
                     FrameRegion(chestHeight, headHeight + 0.1f, 0.4f);
                     targetAngle = 0f;
+                    orbiting = false;
                     break;
 
                 case "face_closeup":
@@ -203,6 +205,7 @@ namespace DigitalHuman.CameraControl
                         float headY = GetBonePos(HumanBodyBones.Head).y;
                         FrameRegion(neckY > 0 ? neckY - 0.05f : headY - 0.2f, headY + 0.15f, 0.15f);
                         targetAngle = 0f;
+                        orbiting = false;
                     }
                     break;
 
@@ -211,6 +214,7 @@ namespace DigitalHuman.CameraControl
                 case "bust":
                     FrameRegion(hipsHeight, headHeight + 0.1f, 0.2f);
                     targetAngle = 0f;
+                    orbiting = false;
                     break;
 
                 case "full_body":
@@ -219,6 +223,7 @@ namespace DigitalHuman.CameraControl
                         float bottomY = vrmInstance != null ? vrmInstance.transform.position.y : 0f;
                         FrameRegion(bottomY, headHeight + 0.15f, 0.3f);
                         targetAngle = 0f;
+                        orbiting = false;
                     }
                     break;
 
@@ -226,12 +231,14 @@ namespace DigitalHuman.CameraControl
                     FrameRegion(hipsHeight - 0.3f, headHeight + 0.2f, 0.3f);
                     targetLookAt += Vector3.down * 0.3f;
                     targetAngle = 0f;
+                    orbiting = false;
                     break;
 
                 case "high_angle":
                     FrameRegion(chestHeight, headHeight + 0.3f, 0.3f);
                     targetLookAt += Vector3.up * 0.3f;
                     targetAngle = 5f;
+                    orbiting = false;
                     break;
 
                 case "side":
@@ -289,6 +296,10 @@ namespace DigitalHuman.CameraControl
         public void SetSmooth(float? distance, float? height, float? angle, float? fov, float? speed)
         {
             active = true;
+            var idleCam = FindFirstObjectByType<DigitalHuman.CameraControl.IdleCameraController>();
+            if (idleCam != null) idleCam.enabled = false;
+            var mouseCam = FindFirstObjectByType<DigitalHuman.CameraControl.MouseCameraControl>();
+            if (mouseCam != null) mouseCam.enabled = false;
             if (distance.HasValue) targetDistance = distance.Value;
             if (height.HasValue) targetLookAt = new Vector3(targetLookAt.x, height.Value, targetLookAt.z);
             if (angle.HasValue) targetAngle = angle.Value;

@@ -38,11 +38,11 @@ namespace DigitalHuman.Interaction
 
         public void OnEmotionChanged(string emotion)
         {
-            // A repeated emotion spawns nothing; "neutral" neither spawns nor resets lastEmotion,
-            // so the same emotion after neutral is still ignored.
+            // A repeated emotion spawns nothing; "neutral" spawns nothing but is remembered, so the
+            // same emotion after neutral spawns again.
             if (emotion == lastEmotion) return;
-            if (emotion == "neutral") return;
             lastEmotion = emotion;
+            if (emotion == "neutral") return;
 
             switch (emotion)
             {
@@ -90,7 +90,7 @@ namespace DigitalHuman.Interaction
                 var renderer = p.GetComponent<Renderer>();
                 if (renderer != null)
                 {
-                    // A new material per particle; it is not destroyed with the particle.
+                    // A new material per particle; it is destroyed with the particle.
                     var mat = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
                     mat.color = color;
                     renderer.material = mat;
@@ -108,6 +108,7 @@ namespace DigitalHuman.Interaction
         {
             float elapsed = 0f;
             Vector3 startPos = particle.transform.position;
+            Vector3 startScale = particle.transform.localScale;
             float swayOffset = Random.Range(0f, Mathf.PI * 2f);
 
             while (elapsed < particleLifetime && particle != null)
@@ -123,15 +124,18 @@ namespace DigitalHuman.Interaction
 
                 // Fade out (scale down)
                 float scale = Mathf.Lerp(1f, 0f, t * t);
-                // Scale is based on a fixed 0.04 regardless of the spawn size, shrinking on t² so
-                // it fades slowly at first.
-                particle.transform.localScale = Vector3.one * scale * 0.04f;
+                // Scale is based on the spawn size, shrinking on t² so it fades slowly at first.
+                particle.transform.localScale = startScale * scale;
 
                 yield return null;
             }
 
             if (particle != null)
+            {
+                var renderer = particle.GetComponent<Renderer>();
+                if (renderer != null) Destroy(renderer.material);
                 Destroy(particle);
+            }
         }
     }
 }

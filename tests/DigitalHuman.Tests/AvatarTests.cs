@@ -113,22 +113,25 @@ namespace DigitalHuman.Tests
             Assert.Null(particles[0].GetComponent<Collider>());
             Step(1.8f);
             Assert.Equal(1f, Weight(ExpressionKey.Happy));
-            Step(1f);
+            Step(1.2f);
             Assert.Equal(0f, Weight(ExpressionKey.Happy));
             Assert.Empty(particles);
 
+            Send("set_expression", """{"name":"neutral","weight":0,"duration":0.5}""");
             Send("set_expression", """{"name":"joy","weight":1,"duration":0.5}""");
+            Step(0.4f);
             Send("set_expression", """{"name":"sorrow","weight":0.8,"duration":0}""");
             Step(0.6f);
+            Assert.Equal(0f, Weight(ExpressionKey.Happy));
             Assert.Equal(0.8f, Weight(ExpressionKey.Sad));
-            Assert.Equal(3, particles.Count);
+            Assert.Equal(6, particles.Count);
         }
 
         [Fact]
         public void IdleLifeBlinksBreathesRelaxesTheArmsAndPausesTheHeadWhileTalking()
         {
             Load();
-            Assert.Equal(70f, Quaternion.Angle(Quaternion.identity, Bone(HumanBodyBones.LeftUpperArm).localRotation), 1);
+            Assert.Equal(65f, Quaternion.Angle(Quaternion.identity, Bone(HumanBodyBones.LeftUpperArm).localRotation), 1);
             float blink = 0f, low = float.MaxValue, high = float.MinValue;
             for (int i = 0; i < 360; i++)
             {
@@ -141,6 +144,9 @@ namespace DigitalHuman.Tests
             Near(0.006f, high - low, 0.001f);
 
             var head = Bone(HumanBodyBones.Head);
+            float t = Time.time;
+            var sway = Quaternion.Euler(Mathf.Sin(t * 0.8f) * 18f, Mathf.Sin(t * 0.5f) * 8f, Mathf.Sin(t * 0.3f) * 10f);
+            Assert.True(Quaternion.Angle(Field<Quaternion>(Find<IdleAnimator>(), "headBase") * sway, head.localRotation) < 0.1f);
             Send("start_talking", $$"""{"audio_b64":"{{Convert.ToBase64String(TestFiles.Wav(1f))}}"}""");
             var still = head.localRotation;
             Step(0.5f);
@@ -159,13 +165,14 @@ namespace DigitalHuman.Tests
             Load();
             var arm = Bone(HumanBodyBones.RightUpperArm);
             var rest = arm.localRotation;
-            Send("point_at", """{"x":1920,"y":0}""");
+            Screen.SetResolution(960, 540, false);
+            Send("point_at", """{"x":960,"y":0}""");
             Assert.True(Logged("[PointController] Pointing at (1.00, 1.00)"));
             Step(1.5f);
             var target = rest * Quaternion.Euler(-60f, 0f, -100f);
             Assert.True(Quaternion.Angle(target, arm.localRotation) < 1f);
             Step(2f);
-            Assert.True(Quaternion.Angle(target, arm.localRotation) < 1f);
+            Assert.True(Quaternion.Angle(rest, arm.localRotation) < 1f);
         }
 
         [Fact]

@@ -45,6 +45,9 @@ namespace DigitalHuman.Tests
         [Fact]
         public void CameraPresetsFrameTheModelAndReleaseHandsTheCameraBack()
         {
+            Send("set_camera_smooth", """{"fov":25}""");
+            Assert.False(Find<IdleCameraController>().enabled || Find<MouseCameraControl>().enabled);
+            Send("release_camera");
             Send("set_camera_preset", """{"preset":"face"}""");
             Assert.True(Logged("[SmartCamera] No model measured yet"));
             LoadAndSettle();
@@ -55,6 +58,16 @@ namespace DigitalHuman.Tests
             float distance = (top - hips + 0.4f) * 0.5f / Mathf.Tan(15f * Mathf.Deg2Rad);
             Near(new Vector3(0f, (hips + top) / 2f, distance), Cam.transform.position, 0.01f);
             Near(-1f, Cam.transform.forward.z, 0.001f);
+
+            Send("set_camera_preset", """{"preset":"orbit"}""");
+            Step(24f, 0.1f);
+            Send("set_camera_preset", """{"preset":"upper_body"}""");
+            for (int i = 0; i < 240; i++)
+            {
+                Tick(Frame);
+                Assert.True(Cam.transform.position.z > 0f);
+            }
+            Near(new Vector3(0f, (hips + top) / 2f, distance), Cam.transform.position, 0.01f);
 
             Send("set_camera_smooth", """{"distance":2,"fov":25}""");
             Step(4f);

@@ -14,6 +14,7 @@ namespace DigitalHuman.Tests
         public void SpeaksAWavMovesTheMouthAndSendsDoneTalking()
         {
             Load();
+            Send("talking_begin", """{"sample_rate":16000,"channels":1,"text":"stream"}""");
             Send("start_talking", $$"""{"audio_b64":"{{Audio(0.5f)}}","text":"hi"}""");
             var idle = Find<IdleAnimator>();
             Assert.True(idle.IsTalking);
@@ -82,11 +83,12 @@ namespace DigitalHuman.Tests
         }
 
         [Fact]
-        public void StreamingClipDropsTheOldestOnOverflowAndAnOddByte()
+        public void StreamingClipDropsTheOldestOnOverflowAndJoinsASampleSplitAcrossChunks()
         {
             var stream = new StreamingAudioClip(10, 1, 1);
             byte[] pcm = Enumerable.Range(1, 12).SelectMany(i => BitConverter.GetBytes((short)(i * 1000))).ToArray();
-            stream.AppendPcm16(pcm.Append((byte)1).ToArray());
+            stream.AppendPcm16(pcm.Take(13).ToArray());
+            stream.AppendPcm16(pcm.Skip(13).ToArray());
             Assert.Equal(10, stream.Available);
 
             var source = new GameObject("speaker").AddComponent<AudioSource>();
