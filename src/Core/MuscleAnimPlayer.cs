@@ -18,6 +18,8 @@ namespace DigitalHuman.Core
         private bool initialized;
 
         private UnityEngine.Coroutine playCoroutine;
+        private UnityEngine.Coroutine blendCoroutine;
+        private UnityEngine.Coroutine resetCoroutine;
         private int remainingLoops;
         private bool currentIsLooping;
         private bool hasFixedLoopCount;
@@ -85,6 +87,7 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(playCoroutine);
                 playCoroutine = null;
+                if (blendCoroutine != null) StopCoroutine(blendCoroutine);
 
                 // 恢复到静态姿势
                 if (initialized && poseHandler != null)
@@ -108,9 +111,10 @@ namespace DigitalHuman.Core
             var idle = GetComponent<Avatar.IdleAnimator>();
             if (idle != null) idle.enabled = false;
 
-            // This coroutine is not stored in playCoroutine, so Stop and Reinitialize do not
-            // cancel it, and it can run alongside a newly started animation.
-            StartCoroutine(SmoothResetCoroutine(duration));
+            // Kept in resetCoroutine so that a new reset, Reinitialize or a newly started animation
+            // cancels it.
+            if (resetCoroutine != null) StopCoroutine(resetCoroutine);
+            resetCoroutine = StartCoroutine(SmoothResetCoroutine(duration));
         }
 
         private IEnumerator SmoothResetCoroutine(float duration)
@@ -153,7 +157,9 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(playCoroutine);
                 playCoroutine = null;
+                if (blendCoroutine != null) StopCoroutine(blendCoroutine);
             }
+            if (resetCoroutine != null) StopCoroutine(resetCoroutine);
             if (poseHandler != null)
             {
                 poseHandler.Dispose();
@@ -184,6 +190,7 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(playCoroutine);
                 playCoroutine = null;
+                if (blendCoroutine != null) StopCoroutine(blendCoroutine);
                 // Snaps to rest so the new animation does not start from where the previous one
                 // stopped.
                 poseHandler.SetHumanPose(ref restPose);
@@ -216,6 +223,7 @@ namespace DigitalHuman.Core
                     // during playback.
                     if (idle != null) idle.enabled = false;
 
+                    if (resetCoroutine != null) StopCoroutine(resetCoroutine);
                     playCoroutine = StartCoroutine(ExecuteAnimation(anim));
                 }
             }
@@ -274,14 +282,14 @@ namespace DigitalHuman.Core
             }
 
             // 平滑回到静态姿势
-            yield return StartCoroutine(BlendToRest(0.4f));
+            yield return blendCoroutine = StartCoroutine(BlendToRest(0.4f));
 
             // 恢复 IdleAnimator
             var idle = GetComponent<Avatar.IdleAnimator>();
             if (idle != null) idle.enabled = true;
 
             // Cleared only after the blend and idle restore, so Stop during the blend still finds
-            // the coroutine and cancels it.
+            // the coroutine and cancels it with its blend.
             playCoroutine = null;
         }
 

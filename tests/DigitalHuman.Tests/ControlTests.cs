@@ -98,6 +98,10 @@ namespace DigitalHuman.Tests
             Assert.False(Find<IdleAnimator>().enabled);
             Step(1.1f);
             Assert.True(Find<IdleAnimator>().enabled);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Step(1.2f);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Assert.True(Quaternion.Angle(start, head.localRotation) < 0.5f);
         }
 
         [Fact]
@@ -181,6 +185,9 @@ namespace DigitalHuman.Tests
             Tick(Frame);
             Assert.Null(Model.Runtime.VrmAnimation);
             Assert.Null(Find<Vrm10AnimationInstance>());
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Step(0.5f);
+            Assert.False(Find<IdleAnimator>().enabled);
             Send("play_vrma", """{"path":"missing.vrma"}""");
             Assert.True(Logged("[VrmaPlayer] VRMA file not found: missing.vrma"));
         }
