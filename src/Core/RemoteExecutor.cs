@@ -24,6 +24,7 @@ namespace DigitalHuman.Core
         private Camera mainCam;
         private Dictionary<string, Transform> boneCache = new Dictionary<string, Transform>();
         private Coroutine animationCoroutine;
+        private Coroutine restoreCoroutine;
         private Dictionary<string, Quaternion> savedBoneRotations = new Dictionary<string, Quaternion>();
         private Dictionary<string, float> savedBlendShapes = new Dictionary<string, float>();
         
@@ -45,6 +46,7 @@ namespace DigitalHuman.Core
                 if (vrmInstance != null)
                 {
                     animator = vrmInstance.GetComponent<Animator>();
+                    boneCache.Clear();
                     foreach (var r in vrmInstance.GetComponentsInChildren<SkinnedMeshRenderer>())
                         if (r.sharedMesh != null && r.sharedMesh.blendShapeCount > 50) { faceMesh = r; break; }
                     // Restarting the counter delays the pose snapshot for the new model. A
@@ -104,6 +106,7 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(animationCoroutine);
                 animationCoroutine = null;
+                if (restoreCoroutine != null) StopCoroutine(restoreCoroutine);
             }
             // Only re-enables idle; it does not restore the pose. Bones stay wherever the stopped
             // animation left them.
@@ -119,12 +122,14 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(animationCoroutine);
                 animationCoroutine = null;
+                if (restoreCoroutine != null) StopCoroutine(restoreCoroutine);
             }
             
             // Reset cached references (will re-init on next LateUpdate)
             vrmInstance = null;
             animator = null;
             faceMesh = null;
+            boneCache.Clear();
             initialBoneRotations.Clear();
             initialPoseSaved = false;
             savedBoneRotations.Clear();
@@ -142,6 +147,7 @@ namespace DigitalHuman.Core
             {
                 StopCoroutine(animationCoroutine);
                 animationCoroutine = null;
+                if (restoreCoroutine != null) StopCoroutine(restoreCoroutine);
             }
             
             if (animator != null)
@@ -284,6 +290,7 @@ namespace DigitalHuman.Core
             // The old coroutine is stopped but the field is not cleared. If parsing fails or the
             // payload has no keyframes, idle stays in whatever state it was.
             if (animationCoroutine != null) StopCoroutine(animationCoroutine);
+            if (restoreCoroutine != null) StopCoroutine(restoreCoroutine);
             
             try
             {
@@ -352,7 +359,7 @@ namespace DigitalHuman.Core
             } while (anim.loop);
             
             // Smooth restore to initial pose
-            yield return StartCoroutine(RestoreInitialState(0.5f));
+            yield return restoreCoroutine = StartCoroutine(RestoreInitialState(0.5f));
             
             var idle = GetComponent<DigitalHuman.Avatar.IdleAnimator>();
             if (idle != null) idle.enabled = true;

@@ -36,6 +36,10 @@ namespace DigitalHuman.Tests
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(10f, 20f, 0f), Bone(HumanBodyBones.LeftLowerArm).localRotation));
             Send("set_bone", """{"name":"Face","x":0,"y":0,"z":15}""");
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 0f, 15f), Face.transform.localRotation));
+            Send("clear_avatar");
+            LoadAndSettle();
+            Send("set_bone", """{"name":"leftlowerarm","x":10,"y":20,"z":0}""");
+            Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(10f, 20f, 0f), Bone(HumanBodyBones.LeftLowerArm).localRotation));
             Send("set_camera", """{"distance":3,"angle":0,"height":1.5,"fov":40}""");
             Assert.Equal(40f, Cam.fieldOfView);
             Send("list_blendshapes");
@@ -84,6 +88,10 @@ namespace DigitalHuman.Tests
             Assert.True(Find<IdleAnimator>().enabled);
             Assert.Equal(0f, Face.GetBlendShapeWeight(1));
             Assert.Equal(0f, Quaternion.Angle(start, arm.localRotation));
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Nod)}}}""");
+            Step(1.2f);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Nod)}}}""");
+            Assert.Equal(0f, Face.GetBlendShapeWeight(1));
         }
 
         [Fact]
