@@ -35,13 +35,16 @@ namespace DigitalHuman.Network
         {
             if (ws != null)
             {
-                await ws.Close();
+                var closing = ws;
+                ws = null;
+                await closing.Close();
             }
 
             // A fresh socket is built on every attempt, so the handlers below are bound to this
             // instance only; the previous one is closed first so two sockets never stay open
-            // together.
+            // together, and is no longer current when its close arrives.
             ws = new WebSocket(serverUrl);
+            var socket = ws;
 
             ws.OnOpen += () =>
             {
@@ -87,12 +90,12 @@ namespace DigitalHuman.Network
                 }
             };
 
-            // Reconnects after every close, including closes that ConnectInternal itself triggers,
-            // until OnDestroy clears shouldReconnect.
+            // Reconnects after every close of the current socket, until OnDestroy clears
+            // shouldReconnect; a socket that ConnectInternal has replaced does not reconnect.
             ws.OnClose += (code) =>
             {
                 Debug.Log($"[WS] Disconnected: {code}");
-                if (shouldReconnect)
+                if (shouldReconnect && ws == socket)
                     StartCoroutine(ReconnectCoroutine());
             };
 

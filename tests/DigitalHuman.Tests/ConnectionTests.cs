@@ -22,6 +22,11 @@ namespace DigitalHuman.Tests
             Until(() => Sent("pong"));
             Assert.Contains("\"payload\":{}", Last("pong"));
             Assert.True(Logged("[AppBootstrap] All systems initialized"));
+            Find<DigitalHuman.Network.WebSocketClient>().Connect("ws://localhost:9001");
+            Until(() => Count("ready") == 2 && Logged("[WS] Disconnected"));
+            float end = Time.time + 5f;
+            Until(() => Count("ready") > 2 || Time.time > end, Frame);
+            Assert.Equal(2, Count("ready"));
         }
 
         [Fact]
