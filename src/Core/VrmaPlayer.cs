@@ -44,10 +44,11 @@ namespace DigitalHuman.Core
                 return;
             }
 
-            // Save current position before playing
-            prePlayPosition = vrmInstance.transform.position;
+            // Save current position before playing, unless a playing VRMA has already moved it
+            if (currentVrmaObj == null) prePlayPosition = vrmInstance.transform.position;
 
             StopVrma();
+            reinitializedForSwap = false;
 
             try
             {
@@ -66,6 +67,9 @@ namespace DigitalHuman.Core
                     // budget, keeping loading from stalling the frame.
                     var awaiter = new RuntimeOnlyAwaitCaller(0.001f);
                     var instance = await loader.LoadAsync(awaiter, null);
+                    // A play call made while this one was loading may have finished first; its
+                    // VRMA is stopped and destroyed before this one takes its place.
+                    if (currentVrmaObj != null) StopVrma();
 
                     currentVrmaObj = instance.gameObject;
                     currentVrma = instance.GetComponent<Vrm10AnimationInstance>();
@@ -178,9 +182,9 @@ namespace DigitalHuman.Core
                 currentVrma = null;
             }
             vrmInstance = null;
-            // Marks that cleanup already happened for the swap, so OnDestroy skips StopVrma. That
-            // call would otherwise write prePlayPosition onto a model reference that is no longer
-            // valid.
+            // Marks that cleanup already happened for the swap, so OnDestroy skips StopVrma until a
+            // new VRMA is played. That call would otherwise write prePlayPosition onto a model
+            // reference that is no longer valid.
             reinitializedForSwap = true;
         }
 
