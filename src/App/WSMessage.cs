@@ -35,12 +35,15 @@ namespace DigitalHuman.App
             if (json[start] == '{')
             {
                 // Brace depth counting finds the matching close brace; braces inside string values
-                // are counted too.
+                // are skipped.
                 int depth = 0;
                 int end = start;
+                bool inString = false;
                 for (; end < json.Length; end++)
                 {
-                    if (json[end] == '{') depth++;
+                    if (inString) { if (json[end] == '\\') end++; else if (json[end] == '"') inString = false; }
+                    else if (json[end] == '"') inString = true;
+                    else if (json[end] == '{') depth++;
                     else if (json[end] == '}') { depth--; if (depth == 0) { end++; break; } }
                 }
                 sub = json.Substring(start, end - start);

@@ -89,6 +89,7 @@ namespace DigitalHuman.Core
             targetScale = 1f;
 
             // 用骨骼估算原始身高（world Y 差），只此一次。
+            cachedAvatarHeight = 0f;
             Animator anim = vrmInstance.GetComponent<Animator>();
             if (anim != null && anim.isHuman)
             {
@@ -97,7 +98,7 @@ namespace DigitalHuman.Core
                 if (head != null && foot != null)
                     cachedAvatarHeight = Mathf.Max(0.5f, head.position.y - foot.position.y + 0.15f);
             }
-            // Also covers a non-humanoid or bone-less model, where the height was never assigned.
+            // Also covers a non-humanoid or bone-less model, where no height was measured above.
             if (cachedAvatarHeight <= 0f)
                 cachedAvatarHeight = 1.4f; // 经验 fallback
 

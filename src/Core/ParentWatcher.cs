@@ -48,8 +48,8 @@ namespace DigitalHuman.Core
         {
             try
             {
-                // GetProcessById throws when no process has that id; the result is not used.
-                Process.GetProcessById(_parentPid);
+                // GetProcessById throws when no process has that id; the result is only disposed.
+                Process.GetProcessById(_parentPid).Dispose();
             }
             catch
             {

@@ -34,6 +34,7 @@ namespace DigitalHuman.Core
             if (animator == null || !animator.isHuman || mainCam == null || wsClient == null)
             {
                 Debug.LogWarning("[PushSync] Cannot start — missing components");
+                tracking = false;
                 return;
             }
 
