@@ -36,6 +36,10 @@ namespace DigitalHuman.Tests
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(10f, 20f, 0f), Bone(HumanBodyBones.LeftLowerArm).localRotation));
             Send("set_bone", """{"name":"Face","x":0,"y":0,"z":15}""");
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 0f, 15f), Face.transform.localRotation));
+            Send("clear_avatar");
+            LoadAndSettle();
+            Send("set_bone", """{"name":"leftlowerarm","x":10,"y":20,"z":0}""");
+            Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(10f, 20f, 0f), Bone(HumanBodyBones.LeftLowerArm).localRotation));
             Send("set_camera", """{"distance":3,"angle":0,"height":1.5,"fov":40}""");
             Assert.Equal(40f, Cam.fieldOfView);
             Send("list_blendshapes");
@@ -97,6 +101,10 @@ namespace DigitalHuman.Tests
             Assert.True(Find<IdleAnimator>().enabled);
             Assert.Equal(0f, Face.GetBlendShapeWeight(1));
             Assert.Equal(0f, Quaternion.Angle(start, arm.localRotation));
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Nod)}}}""");
+            Step(1.2f);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Nod)}}}""");
+            Assert.Equal(0f, Face.GetBlendShapeWeight(1));
         }
 
         [Fact]
@@ -111,6 +119,10 @@ namespace DigitalHuman.Tests
             Assert.False(Find<IdleAnimator>().enabled);
             Step(1.1f);
             Assert.True(Find<IdleAnimator>().enabled);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Step(1.2f);
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Assert.True(Quaternion.Angle(start, head.localRotation) < 0.5f);
         }
 
         [Fact]
@@ -194,6 +206,9 @@ namespace DigitalHuman.Tests
             Tick(Frame);
             Assert.Null(Model.Runtime.VrmAnimation);
             Assert.Null(Find<Vrm10AnimationInstance>());
+            Send("play_keyframes", $$"""{"animation":{{Quoted(Muscles)}}}""");
+            Step(0.5f);
+            Assert.False(Find<IdleAnimator>().enabled);
             Send("play_vrma", """{"path":"missing.vrma"}""");
             Assert.True(Logged("[VrmaPlayer] VRMA file not found: missing.vrma"));
         }
