@@ -236,17 +236,17 @@ namespace DigitalHuman.Network
                     {
                         executor.ResetToInitialPose();
                     }
-                    var mPlayer2 = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
-                    if (mPlayer2 != null) mPlayer2.Stop();
-                    var vrmaP = UnityEngine.Object.FindFirstObjectByType<VrmaPlayer>();
-                    if (vrmaP != null) vrmaP.StopVrma();
+                    var mPlayer = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
+                    if (mPlayer != null) mPlayer.Stop();
+                    var vPlayer = UnityEngine.Object.FindFirstObjectByType<VrmaPlayer>();
+                    if (vPlayer != null) vPlayer.StopVrma();
                     break;
                 }
                 case "stop_looping_animation":
                 {
                     // Stop only looping animations, let one-shots finish
-                    var mPlayer3 = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
-                    if (mPlayer3 != null) mPlayer3.StopIfLooping();
+                    var mPlayer = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
+                    if (mPlayer != null) mPlayer.StopIfLooping();
                     break;
                 }
                 case "stop_all_animations":
@@ -256,8 +256,8 @@ namespace DigitalHuman.Network
                     {
                         executor.StopAnimation();
                     }
-                    var mPlayer4 = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
-                    if (mPlayer4 != null) mPlayer4.Stop();
+                    var mPlayer = UnityEngine.Object.FindFirstObjectByType<MuscleAnimPlayer>();
+                    if (mPlayer != null) mPlayer.Stop();
                     var vPlayer = UnityEngine.Object.FindFirstObjectByType<VrmaPlayer>();
                     if (vPlayer != null) vPlayer.StopVrma();
                     break;
@@ -319,9 +319,9 @@ namespace DigitalHuman.Network
                 case "set_avatar_center":
                 {
                     var cmd = WSMessageParser.ParsePayload<AvatarCenterCommand>(json);
-                    var positioner3 = UnityEngine.Object.FindFirstObjectByType<AvatarPositioner>();
-                    if (positioner3 != null)
-                        positioner3.SetCenter(cmd != null ? cmd.scale : 1.0f);
+                    var positioner = UnityEngine.Object.FindFirstObjectByType<AvatarPositioner>();
+                    if (positioner != null)
+                        positioner.SetCenter(cmd != null ? cmd.scale : 1.0f);
                     break;
                 }
                 case "place_avatar_on_window":
@@ -329,9 +329,9 @@ namespace DigitalHuman.Network
                     var cmd = WSMessageParser.ParsePayload<AvatarOnWindowCommand>(json);
                     if (cmd != null)
                     {
-                        var positioner2 = UnityEngine.Object.FindFirstObjectByType<AvatarPositioner>();
-                        if (positioner2 != null)
-                            positioner2.PlaceOnTopOfWindow(cmd.rel_x, cmd.rel_y, cmd.rel_w, cmd.rel_h, cmd.avatar_scale);
+                        var positioner = UnityEngine.Object.FindFirstObjectByType<AvatarPositioner>();
+                        if (positioner != null)
+                            positioner.PlaceOnTopOfWindow(cmd.rel_x, cmd.rel_y, cmd.rel_w, cmd.rel_h, cmd.avatar_scale);
                     }
                     break;
                 }
