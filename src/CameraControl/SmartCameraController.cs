@@ -76,9 +76,7 @@ namespace DigitalHuman.CameraControl
             // Smooth interpolation
             currentLookAt = Vector3.Lerp(currentLookAt, targetLookAt, Time.deltaTime * transitionSpeed);
             currentDistance = Mathf.Lerp(currentDistance, targetDistance, Time.deltaTime * transitionSpeed);
-            currentAngle = orbiting 
-                ? Mathf.LerpAngle(currentAngle, targetAngle, Time.deltaTime * transitionSpeed)
-                : Mathf.LerpAngle(currentAngle, targetAngle, Time.deltaTime * transitionSpeed);
+            currentAngle = Mathf.LerpAngle(currentAngle, targetAngle, Time.deltaTime * transitionSpeed);
             currentFov = Mathf.Lerp(currentFov, targetFov, Time.deltaTime * transitionSpeed);
 
             // Apply camera
@@ -251,8 +249,8 @@ namespace DigitalHuman.CameraControl
                 case "orbit":
                 case "dance":
                     {
-                        float bottomY2 = vrmInstance != null ? vrmInstance.transform.position.y : 0f;
-                        FrameRegion(bottomY2, headHeight + 0.15f, 0.3f);
+                        float bottomY = vrmInstance != null ? vrmInstance.transform.position.y : 0f;
+                        FrameRegion(bottomY, headHeight + 0.15f, 0.3f);
                         orbiting = true;
                         // The angle grows without bound while orbiting; 30 degrees per second
                         // completes one circle every 12 seconds.
