@@ -129,14 +129,14 @@ namespace DigitalHuman.Core
 
             float dist = Vector3.Distance(mainCam.transform.position, Vector3.zero);
             float hWorld = 2f * dist * Mathf.Tan(mainCam.fieldOfView * 0.5f * Mathf.Deg2Rad);
-            // Despite its name, this is pixels per world unit, the inverse of cachedUpp. Example:
+            // This is pixels per world unit, the inverse of cachedUpp. Example:
             // 1080 px over a world height of 11.55 gives about 93.5.
-            float unitsPerPixel = Screen.height / hWorld;
+            float pixelsPerUnit = Screen.height / hWorld;
 
             // 水平：相机 right 与世界 +X 反向时左右翻了，需要补 -1。
             float hFlip = Vector3.Dot(mainCam.transform.right, Vector3.right) > 0f ? 1f : -1f;
-            float worldUnitsX = x / unitsPerPixel * hFlip;
-            float worldUnitsY = y / unitsPerPixel;  // 垂直方向不翻转，保持原值
+            float worldUnitsX = x / pixelsPerUnit * hFlip;
+            float worldUnitsY = y / pixelsPerUnit;  // 垂直方向不翻转，保持原值
 
             targetWorldPos = new Vector3(worldUnitsX, worldUnitsY, 0);
             targetScale = scale;
@@ -178,9 +178,7 @@ namespace DigitalHuman.Core
                 float winH = relH * Screen.height;
 
                 // 目标 scale：角色身高 ≈ 窗口高度
-                float avatarHeight = cachedAvatarHeight;
-                float upp = cachedUpp;
-                float avatarPixelHeight = avatarHeight / upp;
+                float avatarPixelHeight = cachedAvatarHeight / cachedUpp;
                 // Scale is chosen so the avatar's pixel height matches the window height, with a
                 // floor of 0.05. Example: height 1.4 at upp 0.0107 is about 131 px, and a 524 px
                 // window gives scale 4.
@@ -203,8 +201,8 @@ namespace DigitalHuman.Core
                 Vector3 headScreen = mainCam.WorldToScreenPoint(head.position);
                 Vector3 footScreen = mainCam.WorldToScreenPoint(foot.position);
 
-                float deltaX = (headScreen.x + footScreen.x) * 0.5f;
-                float deltaY = (headScreen.y + footScreen.y) * 0.5f;
+                float midX = (headScreen.x + footScreen.x) * 0.5f;
+                float midY = (headScreen.y + footScreen.y) * 0.5f;
 
                 float desiredX = xPixelTarget;
                 float desiredY = Screen.height - yPixelTarget;  // 身体中点对齐到窗口目标高度
@@ -213,10 +211,10 @@ namespace DigitalHuman.Core
                 float z = mainCam.WorldToScreenPoint(Vector3.zero).z;
 
                 Vector3 desiredWorld = mainCam.ScreenToWorldPoint(new Vector3(desiredX, desiredY, z));
-                Vector3 deltaWorld = mainCam.ScreenToWorldPoint(new Vector3(deltaX, deltaY, z));
+                Vector3 midWorld = mainCam.ScreenToWorldPoint(new Vector3(midX, midY, z));
                 // Shifts the root by the distance between the body's current midpoint and the
                 // target point, both measured on that plane.
-                Vector3 rootOffset = desiredWorld - deltaWorld;
+                Vector3 rootOffset = desiredWorld - midWorld;
                 rootOffset.z = 0f;
 
                 targetWorldPos = rootOffset;
@@ -318,8 +316,8 @@ namespace DigitalHuman.Core
                 Vector3 desiredWorld = mainCam.ScreenToWorldPoint(new Vector3(desiredFeetX, desiredFeetY_unity, depth));
                 // The horizontal anchor is the hips, the vertical anchor is the lower leg
                 // midpoint.
-                Vector3 deltaWorld = mainCam.ScreenToWorldPoint(new Vector3(rootScreen.x, feetScreen.y, depth));
-                Vector3 rootOffset = desiredWorld - deltaWorld;
+                Vector3 anchorWorld = mainCam.ScreenToWorldPoint(new Vector3(rootScreen.x, feetScreen.y, depth));
+                Vector3 rootOffset = desiredWorld - anchorWorld;
                 rootOffset.z = 0; 
 
                 targetWorldPos = rootOffset;
@@ -347,7 +345,7 @@ namespace DigitalHuman.Core
             // 简化计算：通过 Animator 读取 Bone 位置
             var anim = GetComponentInChildren<Animator>();
             // fallback: 假设角色自然高度为屏幕一半
-            float scale = Screen.height * 0.5f;
+            float pixelHeight = Screen.height * 0.5f;
             if (anim != null && anim.isHuman)
             {
                 Transform head = anim.GetBoneTransform(HumanBodyBones.Head);
@@ -356,28 +354,28 @@ namespace DigitalHuman.Core
                 {
                     float yScreenHead = mainCam.WorldToScreenPoint(head.position).y;
                     float yScreenFoot = mainCam.WorldToScreenPoint(foot.position).y;
-                    scale = Mathf.Abs(yScreenHead - yScreenFoot);
+                    pixelHeight = Mathf.Abs(yScreenHead - yScreenFoot);
                     // Bone spans under 10 px fall back to half the screen height, so the division
                     // below cannot blow up.
-                    if (scale < 10f) scale = Screen.height * 0.5f;  // 防止极值除零导致高度计算爆掉
+                    if (pixelHeight < 10f) pixelHeight = Screen.height * 0.5f;  // 防止极值除零导致高度计算爆掉
                     // Divided by the current scale to get the span at scale 1. The floor of 0.01
                     // prevents division by zero.
-                    scale = scale / Mathf.Max(0.01f, currentScale);
+                    pixelHeight = pixelHeight / Mathf.Max(0.01f, currentScale);
                 }
             }
             // The target scale is the ratio of the wanted pixel height to the pixel height at
             // scale 1.
-            float heightRatios = heightRatio * Screen.height / scale;
+            float newScale = heightRatio * Screen.height / pixelHeight;
 
             float xPixel = relX * Screen.width;
             float feetPixel = feetY * Screen.height;
             // Unlike the other placements, the depth comes from the root's current position, and
             // feetY is used as a bottom-origin screen coordinate without flipping.
             float z = mainCam.WorldToScreenPoint(transform.position).z;
-            Vector3 screenPos = mainCam.ScreenToWorldPoint(new Vector3(xPixel, feetPixel, z));
-            screenPos.z = 0;
-            targetWorldPos = screenPos;
-            targetScale = heightRatios;
+            Vector3 worldPos = mainCam.ScreenToWorldPoint(new Vector3(xPixel, feetPixel, z));
+            worldPos.z = 0;
+            targetWorldPos = worldPos;
+            targetScale = newScale;
         }
 
         public void SetCenter(float scale = 1.0f)
