@@ -65,8 +65,7 @@ namespace DigitalHuman.Avatar
                 }
 
                 int bytesPerSample = bitsPerSample / 8;
-                int dataSize = declaredSize;
-                int sampleCount = dataSize / bytesPerSample;
+                int sampleCount = declaredSize / bytesPerSample;
                 float[] samples = new float[sampleCount];
 
                 for (int i = 0; i < sampleCount; i++)

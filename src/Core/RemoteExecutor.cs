@@ -480,13 +480,13 @@ namespace DigitalHuman.Core
                     var bone = GetBone(from.bones[i].name);
                     if (bone == null) continue;
                     
-                    var q1 = new Vector3(from.bones[i].x, from.bones[i].y, from.bones[i].z);
-                    var q2 = new Vector3(to.bones[i].x, to.bones[i].y, to.bones[i].z);
+                    var fromEuler = new Vector3(from.bones[i].x, from.bones[i].y, from.bones[i].z);
+                    var toEuler = new Vector3(to.bones[i].x, to.bones[i].y, to.bones[i].z);
                     // Slerping quaternions built from the Euler values takes the shortest path.
                     // This can differ from linear Euler interpolation for large angle changes.
                     bone.localRotation = Quaternion.Slerp(
-                        Quaternion.Euler(q1), 
-                        Quaternion.Euler(q2), t);
+                        Quaternion.Euler(fromEuler), 
+                        Quaternion.Euler(toEuler), t);
                 }
             }
             

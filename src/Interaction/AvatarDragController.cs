@@ -166,8 +166,8 @@ namespace DigitalHuman.Interaction
                     if (positioner != null)
                         positioner.SetWorldPositionImmediate(positioner.TargetWorldPos);
 
-                    var ws2 = FindFirstObjectByType<WebSocketClient>();
-                    if (ws2 != null) ws2.SendRaw("{\"type\":\"avatar_dropped\",\"payload\":{},\"ts\":0}");
+                    var ws = FindFirstObjectByType<WebSocketClient>();
+                    if (ws != null) ws.SendRaw("{\"type\":\"avatar_dropped\",\"payload\":{},\"ts\":0}");
                     Debug.Log("[AvatarDrag] Dropped to ground");
                 }
             }
@@ -203,8 +203,8 @@ namespace DigitalHuman.Interaction
             dropTimer = 0f;
             dropNotified = false;
 
-            var dancePlayer = FindFirstObjectByType<MuscleAnimPlayer>();
-            if (dancePlayer != null) dancePlayer.Stop();
+            var muscleAnim = FindFirstObjectByType<MuscleAnimPlayer>();
+            if (muscleAnim != null) muscleAnim.Stop();
 
             if (positioner != null)
             {

@@ -26,7 +26,7 @@ namespace DigitalHuman.Interaction
         void Start()
         {
             wsClient = Object.FindFirstObjectByType<WebSocketClient>();
-            // Start with a large value to allow triggering immediately after idleLimit
+            // Start with a large value to allow triggering immediately after idleTimeBeforeGreeting
             lastGreetingTime = -minTimeBetweenGreetings;
             lastMousePos = InputHelper.mousePosition;
         }
