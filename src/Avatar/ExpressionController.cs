@@ -62,7 +62,6 @@ namespace DigitalHuman.Avatar
             }
             vrmInstance.Runtime.Expression.SetWeight(newKey, targetWeight);
 
-            currentExpression = name;
             currentWeight = targetWeight;
 
             // A non-neutral expression returns to neutral after 2.5 s. The new coroutine's handle
